@@ -231,6 +231,8 @@ namespace TrackerPilot.WizardRemoteControl
         /// <param name="checkWizard">Selection of the check to be performed.</param>
         public static void RunWizardAsync(String pathToTrackerPilot, String password, String ipAddress, ECheckWizardType checkWizard)
         {
+            _ProcessExitCodeReceived = false;
+
             // The caller's synchronization context is captured here, so WizardHasFinished is later
             // posted to it rather than raised on the thread that handles the process exit.
             _Context = AsyncOperationManager.SynchronizationContext;
@@ -249,6 +251,7 @@ namespace TrackerPilot.WizardRemoteControl
         /// <param name="compensationWizard">Selection of the compensation to be performed.</param>
         public static void RunWizardAsync(String pathToTrackerPilot, String password, String ipAddress, ECompensationWizardType compensationWizard)
         {
+            _ProcessExitCodeReceived = false;
             _Context = AsyncOperationManager.SynchronizationContext;
 
 
@@ -349,7 +352,7 @@ namespace TrackerPilot.WizardRemoteControl
             {
                 startInfo = new ProcessStartInfo
                 {
-                    FileName        = "\"" + pathToTrackerPilot + "\"",
+                    FileName        = pathToTrackerPilot,
                     Arguments       = "/wizard=" + _WizardType + " /ip=" + QuoteArgument(ipAddress),
                     CreateNoWindow  = false,
                     UseShellExecute = false,
@@ -359,7 +362,7 @@ namespace TrackerPilot.WizardRemoteControl
             {
                 startInfo = new ProcessStartInfo
                 {
-                    FileName        = "\"" + pathToTrackerPilot + "\"",
+                    FileName        = pathToTrackerPilot,
                     Arguments       = "/wizard=" + _WizardType + " /ip=" + QuoteArgument(ipAddress) + " /password=" + QuoteArgument(password),
                     CreateNoWindow  = false,
                     UseShellExecute = false,
@@ -547,19 +550,23 @@ namespace TrackerPilot.WizardRemoteControl
         public static void PressButton(String buttonName)
         {
             var factory = CreateFactory(_RemoteHostName);
-            var proxy   = factory.CreateChannel();
 
             try
             {
+                var proxy   = factory.CreateChannel();
+
                 proxy.PressButton(buttonName);
             }
             catch (CommunicationException e)
             {
                 // Service-side faults are rethrown. Other communication errors are swallowed, for
-                // example a channel dropped while the wizard closes.
+                // example a channel dropped while the wizard closes. Mono's net.tcp channel passes
+                // such socket errors on unwrapped, so they are caught below.
                 if (e is FaultException)
                     throw;
             }
+            catch (IOException) { }
+            catch (System.Net.Sockets.SocketException) { }
             finally
             {
                 try { factory.Close(); }
@@ -573,10 +580,11 @@ namespace TrackerPilot.WizardRemoteControl
         public static void SetFieldValue(String fieldName, String fieldValue)
         {
             var factory = CreateFactory(_RemoteHostName);
-            var proxy   = factory.CreateChannel();
 
             try
             {
+                var proxy   = factory.CreateChannel();
+
                 proxy.SetFieldValue(fieldName, fieldValue);
             }
             catch (CommunicationException e)
@@ -584,6 +592,8 @@ namespace TrackerPilot.WizardRemoteControl
                 if (e is FaultException)
                     throw;
             }
+            catch (IOException) { }
+            catch (System.Net.Sockets.SocketException) { }
             finally
             {
                 try { factory.Close(); }
