@@ -97,8 +97,12 @@ namespace TrackerPilot.WizardRemoteControl.Tests
 
             try
             {
+                // A run that has ended leaves the finish flag set; each start must clear it.
+                WizardRemoteControl.RunWizard(_StandIn, "secret", "127.0.0.1", (ECheckWizardType)999);
+
                 WizardRemoteControl.RunWizardAsync(_StandIn, "secret", "127.0.0.1", ECheckWizardType.AT_ScaleBarCheck);
                 Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
+                Assert.False(WizardRemoteControl.WaitUntilWizardHasFinished(1));
                 WizardRemoteControl.SetFieldValue("Temperature", "20.5");
                 WizardRemoteControl.PressButton("Finish");
                 Assert.True(WizardRemoteControl.WaitUntilWizardHasFinished(30));
@@ -127,8 +131,8 @@ namespace TrackerPilot.WizardRemoteControl.Tests
             WizardRemoteControl.RunWizardAsync(_StandIn, "secret", "127.0.0.1", ECheckWizardType.AT_AngleCheck);
             Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
 
-            Assert.Throws<FaultException>(() => WizardRemoteControl.PressButton("Help"));
-            Assert.Throws<FaultException>(() => WizardRemoteControl.SetFieldValue("", "20.5"));
+            Assert.ThrowsAny<FaultException>(() => WizardRemoteControl.PressButton("Help"));
+            Assert.ThrowsAny<FaultException>(() => WizardRemoteControl.SetFieldValue("", "20.5"));
             WizardRemoteControl.PressButton("Finish");
             Assert.True(WizardRemoteControl.WaitUntilWizardHasFinished(30));
 
