@@ -21,6 +21,15 @@ namespace TrackerPilot.WizardRemoteControl.Tests
         private static readonly String _WrcAppdata = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WRC");
 
         /// <summary>
+        /// Mono's net.tcp listener in the stand-in can lose a connection that comes while it still
+        /// closes the one before, and Mono's client then waits for ever, so calls are spaced.
+        /// </summary>
+        private static void PauseBetweenCalls()
+        {
+            Thread.Sleep(500);
+        }
+
+        /// <summary>
         /// Presses a button, as the automation program does, once the wizard answers.
         /// </summary>
         private static Task PressWhenStarted(String buttonName)
@@ -30,6 +39,7 @@ namespace TrackerPilot.WizardRemoteControl.Tests
                 // The wait gives up at once while the other thread has not yet started the program.
                 // It allows a minute for a first http probe that Mono's net.tcp listener holds.
                 Assert.True(SpinWait.SpinUntil(() => WizardRemoteControl.WaitUntilWizardHasStarted(120), 150000));
+                PauseBetweenCalls();
                 WizardRemoteControl.PressButton(buttonName);
             });
         }
@@ -104,6 +114,7 @@ namespace TrackerPilot.WizardRemoteControl.Tests
                 Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
                 Assert.False(WizardRemoteControl.WaitUntilWizardHasFinished(1));
                 WizardRemoteControl.SetFieldValue("Temperature", "20.5");
+                PauseBetweenCalls();
                 WizardRemoteControl.PressButton("Finish");
                 Assert.True(WizardRemoteControl.WaitUntilWizardHasFinished(30));
                 Assert.Equal(EWizardResult.Passed, WizardRemoteControl.WizardResult);
@@ -131,8 +142,11 @@ namespace TrackerPilot.WizardRemoteControl.Tests
             WizardRemoteControl.RunWizardAsync(_StandIn, "secret", "127.0.0.1", ECheckWizardType.AT_AngleCheck);
             Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
 
+            PauseBetweenCalls();
             Assert.ThrowsAny<FaultException>(() => WizardRemoteControl.PressButton("Help"));
+            PauseBetweenCalls();
             Assert.ThrowsAny<FaultException>(() => WizardRemoteControl.SetFieldValue("", "20.5"));
+            PauseBetweenCalls();
             WizardRemoteControl.PressButton("Finish");
             Assert.True(WizardRemoteControl.WaitUntilWizardHasFinished(30));
 

@@ -57,6 +57,10 @@ namespace RunWizard
                     {
                         var separator = args[i].IndexOf('=');
 
+                        // Mono's net.tcp service host can lose a connection that comes while it
+                        // still closes the one before, so the steps are spaced.
+                        Thread.Sleep(500);
+
                         try
                         {
                             if (separator > 0)
