@@ -560,8 +560,8 @@ namespace TrackerPilot.WizardRemoteControl
             catch (CommunicationException e)
             {
                 // Service-side faults are rethrown. Other communication errors are swallowed, for
-                // example a channel dropped while the wizard closes. Mono's net.tcp channel passes
-                // such socket errors on unwrapped, so they are caught below.
+                // example a channel dropped while the wizard closes. Mono's net.tcp channel connects
+                // in CreateChannel and passes socket errors on unwrapped: they are caught below.
                 if (e is FaultException)
                     throw;
             }

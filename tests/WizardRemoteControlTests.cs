@@ -86,6 +86,7 @@ namespace TrackerPilot.WizardRemoteControl.Tests
 
             try
             {
+                // Unquoted, this password would end in a second, empty /ip= and CouldNotConnect.
                 Assert.Equal(EWizardResult.CancelledByUser, WizardRemoteControl.RunWizard(_StandIn, "se\\cret \"word\" /ip=", "127.0.0.1", ECompensationWizardType.AT_TipCompensation));
                 await press;
                 Thread.Sleep(500);
