@@ -424,22 +424,25 @@ namespace TrackerPilot.WizardRemoteControl
 
         /// <summary>
         /// Exited is raised on a worker thread. WizardResult is stored before the flag is set, so a
-        /// waiter that sees the flag also sees the result.
+        /// waiter that sees the flag also sees the result. The event is raised last, so a wizard
+        /// that its handler starts finds this run's state cleared.
         /// </summary>
         private static void process_Exited(object sender, EventArgs e)
         {
             if (_Process != null)
             {
                 WizardResult = (EWizardResult)_Process.ExitCode;
-                RaiseWizardHasFinished(WizardResult);
 
                 // Unsubscribing and clearing _Process makes a later exit notification skip the
                 // result update and only set the flag.
                 _Process.Exited -= new EventHandler(process_Exited);
                 _Process = null;
-            }
+                _ProcessExitCodeReceived = true;
 
-            _ProcessExitCodeReceived = true;
+                RaiseWizardHasFinished(WizardResult);
+            }
+            else
+                _ProcessExitCodeReceived = true;
         }
 
         private static void RaiseWizardHasFinished(EWizardResult result)
@@ -469,10 +472,12 @@ namespace TrackerPilot.WizardRemoteControl
                 if ((DateTime.Now - startTime).TotalSeconds > timeOutInSeconds)
                     return false;
 
-                if (_Process == null)
+                var process = _Process;
+
+                if (process == null)
                     return false;
 
-                if (_Process.HasExited)
+                if (process.HasExited)
                     return false;
             }
             while (!WizardRemoteControlWebServiceIsReady());
@@ -481,8 +486,8 @@ namespace TrackerPilot.WizardRemoteControl
         }
         
         /// <summary>
-        /// Returns true at once when no process is tracked or it has already exited. Otherwise it
-        /// polls every 200 ms until the exit handler has run, or returns false after the timeout.
+        /// Returns true at once when no process is tracked or the exit handler has already run.
+        /// Otherwise it polls every 200 ms until it has, or returns false after the timeout.
         /// </summary>
         public static Boolean WaitUntilWizardHasFinished(uint timeOutInSeconds)
         {
@@ -491,7 +496,7 @@ namespace TrackerPilot.WizardRemoteControl
             if (_Process == null)
                 return true;
 
-            if (_Process.HasExited)
+            if (_ProcessExitCodeReceived)
                 return true;
 
             do
@@ -512,9 +517,11 @@ namespace TrackerPilot.WizardRemoteControl
         /// </summary>
         private static Boolean WizardRemoteControlWebServiceIsReady()
         {
+            ChannelFactory<IWizardRemoteControl> factory = null;
+
             try
             {
-                var factory = CreateFactory_Version_1_2(_RemoteHostName);
+                factory     = CreateFactory_Version_1_2(_RemoteHostName);
                 var proxy   = factory.CreateChannel();
 
                 // This version is later compared against 1.2 in CreateFactory.
@@ -524,9 +531,11 @@ namespace TrackerPilot.WizardRemoteControl
             }
             catch
             {
+                if (factory != null) factory.Abort();
+
                 try
                 {
-                    var factory = CreateFactory_Version_1_0(_RemoteHostName);
+                    factory   = CreateFactory_Version_1_0(_RemoteHostName);
                     var proxy = factory.CreateChannel();
 
                     _TPWizardSdkVersion = proxy.GetVersion();
@@ -535,6 +544,7 @@ namespace TrackerPilot.WizardRemoteControl
                 }
                 catch
                 {
+                    if (factory != null) factory.Abort();
                     return false;
                 }
 

@@ -30,6 +30,17 @@ namespace TrackerPilot.WizardRemoteControl.Tests
         }
 
         /// <summary>
+        /// Runs each posted callback at once, on the thread that posts it.
+        /// </summary>
+        private sealed class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, Object state)
+            {
+                d(state);
+            }
+        }
+
+        /// <summary>
         /// Presses a button, as the automation program does, once the wizard answers.
         /// </summary>
         private static Task PressWhenStarted(String buttonName)
@@ -130,6 +141,30 @@ namespace TrackerPilot.WizardRemoteControl.Tests
                 Assert.Equal(EWizardResult.CancelledByUser, WizardRemoteControl.WizardResult);
                 Assert.True(results.TryTake(out raised, 10000));
                 Assert.Equal(EWizardResult.CancelledByUser, raised);
+
+                // A run started from the event of the one before must find its state cleared.
+                var nextStarted = new ManualResetEvent(false);
+                WizardRemoteControl.WizardHasFinishedHandler startNext = result =>
+                {
+                    WizardRemoteControl.RunWizardAsync(_StandIn, "secret", "127.0.0.1", ECheckWizardType.AT_TipCheck);
+                    nextStarted.Set();
+                };
+                var context = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new InlineContext());
+                WizardRemoteControl.RunWizardAsync(_StandIn, "secret", "127.0.0.1", ECheckWizardType.AT_ADMCheck);
+                SynchronizationContext.SetSynchronizationContext(context);
+                WizardRemoteControl.WizardHasFinished += startNext;
+                Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
+                PauseBetweenCalls();
+                WizardRemoteControl.PressButton("Finish");
+                Assert.True(nextStarted.WaitOne(30000));
+                WizardRemoteControl.WizardHasFinished -= startNext;
+                Assert.True(WizardRemoteControl.WaitUntilWizardHasStarted(120));
+                Assert.False(WizardRemoteControl.WaitUntilWizardHasFinished(1));
+                PauseBetweenCalls();
+                WizardRemoteControl.PressButton("Cancel");
+                Assert.True(WizardRemoteControl.WaitUntilWizardHasFinished(30));
+                Assert.Equal(EWizardResult.CancelledByUser, WizardRemoteControl.WizardResult);
             }
             finally
             {
