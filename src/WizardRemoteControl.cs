@@ -148,16 +148,16 @@ namespace TrackerPilot.WizardRemoteControl
         /// The cast keeps the number even if no internal member matches. The name passed in
         /// /wizard= then becomes the number's text.
         /// </summary>
-        internal static EInternalCheckWizardType MapToInternalCheckWizardType(ECheckWizardType w)
+        internal static EInternalCheckWizardType MapToInternalCheckWizardType(ECheckWizardType checkWizard)
         {
             // both enums share the same values
-            return (EInternalCheckWizardType)w;
+            return (EInternalCheckWizardType)checkWizard;
         }
 
-        internal static EInternalCompensationWizardType MapToInternalCompensationWizardType(ECompensationWizardType w)
+        internal static EInternalCompensationWizardType MapToInternalCompensationWizardType(ECompensationWizardType compensationWizard)
         {
             // both enums share the same values
-            return (EInternalCompensationWizardType)w;
+            return (EInternalCompensationWizardType)compensationWizard;
         }
 
         /// <summary>
@@ -642,9 +642,9 @@ namespace TrackerPilot.WizardRemoteControl
         {
             var url = "net.tcp://" + host + ":22334/TrackerPilot/WizardRemoteControl";
 
-            var wsBinding = new NetTcpBinding(System.ServiceModel.SecurityMode.None, false);
+            var tcpBinding = new NetTcpBinding(System.ServiceModel.SecurityMode.None, false);
 
-            var factory = new ChannelFactory<IWizardRemoteControl>(wsBinding, new EndpointAddress(url));
+            var factory = new ChannelFactory<IWizardRemoteControl>(tcpBinding, new EndpointAddress(url));
 
             return factory;
         }
