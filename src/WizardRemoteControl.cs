@@ -268,9 +268,7 @@ namespace TrackerPilot.WizardRemoteControl
         {
             try
             {
-                var exists = Directory.Exists(WrcAppdata);
-
-                if (!exists)
+                if (!Directory.Exists(WrcAppdata))
                 {
                     try
                     {
@@ -279,8 +277,7 @@ namespace TrackerPilot.WizardRemoteControl
                     catch (Exception) { }
                 }
 
-                var fileStream = File.Create(Path.Combine(WrcAppdata, WrcDisplayErrorsFilename));
-                fileStream.Close();
+                File.Create(Path.Combine(WrcAppdata, WrcDisplayErrorsFilename)).Close();
             }
             catch (Exception) { }
         }
@@ -290,9 +287,7 @@ namespace TrackerPilot.WizardRemoteControl
         /// </summary>
         public static int[] GetImpediments()
         {
-            var exists = Directory.Exists(WrcAppdata);
-
-            if (!exists)
+            if (!Directory.Exists(WrcAppdata))
             {
                 try
                 {
@@ -633,9 +628,7 @@ namespace TrackerPilot.WizardRemoteControl
             var url = "http://" + host + ":22334/TrackerPilot/WizardRemoteControl";
 
             var wsBinding = new WSHttpBinding(System.ServiceModel.SecurityMode.None, false);
-            var factory = new ChannelFactory<IWizardRemoteControl>(wsBinding, new EndpointAddress(url));
-
-            return factory;
+            return new ChannelFactory<IWizardRemoteControl>(wsBinding, new EndpointAddress(url));
         }
 
         private static ChannelFactory<IWizardRemoteControl> CreateFactory_Version_1_2(string host)
@@ -644,9 +637,7 @@ namespace TrackerPilot.WizardRemoteControl
 
             var tcpBinding = new NetTcpBinding(System.ServiceModel.SecurityMode.None, false);
 
-            var factory = new ChannelFactory<IWizardRemoteControl>(tcpBinding, new EndpointAddress(url));
-
-            return factory;
+            return new ChannelFactory<IWizardRemoteControl>(tcpBinding, new EndpointAddress(url));
         }
     }
 }
