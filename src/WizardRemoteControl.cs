@@ -120,10 +120,7 @@ namespace TrackerPilot.WizardRemoteControl
     {
         #region Static Fields
 
-        private static
-        readonly
-        String WrcAppdata
-        = Path.Combine(
+        private static readonly String WrcAppdata = Path.Combine(
           Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
           "WRC"
         );
